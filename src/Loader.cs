@@ -5,11 +5,9 @@ using System.Linq;
 using System.Data.SqlClient;
 using System.Data;
 using System.IO;
-using Welrerel.DotNetAgent.DAO;
 using System.Threading;
 using System.Reflection;
 using System.Web.Script.Serialization;
-using WelreRel.DotNetAgent.BasicTypes.ServerObjects;
 using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.Util;
 

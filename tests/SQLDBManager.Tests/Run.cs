@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace WelreRel.SQLDBManager.Tests
+{
+    /// <summary>
+    ///     Starts the built agent, as its users do, from a working folder of its own.
+    /// </summary>
+    static class Run
+    {
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static readonly string Root = Path.GetFullPath(Path.Combine(Bin, "../../../../.."));
+
+        /// <summary>A new folder named working, holding the shipped conf with the given key=value lines in place of its own.</summary>
+        public static string Working(params string[] changes)
+        {
+            string working = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "working");
+            Directory.CreateDirectory(Path.Combine(working, "conf", "audits"));
+            var lines = File.ReadAllLines(Path.Combine(Root, "working", "conf", "audits", "AuditXEventConfig.conf")).ToList();
+            foreach (string change in changes)
+            {
+                lines.RemoveAll(line => line.StartsWith(change.Split('=')[0] + "="));
+                lines.Add(change);
+            }
+            File.WriteAllLines(Path.Combine(working, "conf", "audits", "AuditXEventConfig.conf"), lines);
+            return working;
+        }
+
+        public static Process Agent(string working)
+        {
+            return Mono(Path.Combine(Bin, "SQLDBManager.exe"), "", working);
+        }
+
+        public static Process Mono(string exe, string arguments, string folder)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        public static string Log(string working)
+        {
+            string log = Path.Combine(working, "..", "logs", "auditevent", "SQLDBManager.log");
+            if (!File.Exists(log))
+                return "";
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>Waits until check holds for what read gives, and returns that.</summary>
+        public static string Until(Func<string> read, Func<string, bool> check, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            string text = read();
+            while (!check(text) && DateTime.Now < end)
+            {
+                Thread.Sleep(250);
+                text = read();
+            }
+            return text;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
