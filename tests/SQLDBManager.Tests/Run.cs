@@ -59,17 +59,28 @@ namespace WelreRel.SQLDBManager.Tests
                 return reader.ReadToEnd();
         }
 
-        /// <summary>Waits until check holds for what read gives, and returns that.</summary>
-        public static string Until(Func<string> read, Func<string, bool> check, int seconds)
+        /// <summary>Waits until check holds, at most the given seconds.</summary>
+        public static bool Until(Func<bool> check, int seconds)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
-            string text = read();
-            while (!check(text) && DateTime.Now < end)
-            {
+            while (!check() && DateTime.Now < end)
                 Thread.Sleep(250);
-                text = read();
-            }
-            return text;
+            return check();
+        }
+
+        /// <summary>The monitoring-server stand-in on a free port, recording into file.</summary>
+        public static Process AppManager(out int port, out string file)
+        {
+            port = FreePort();
+            file = Path.GetTempFileName();
+            return Stub("AppManager.exe", port + " \"" + file + "\"", port);
+        }
+
+        public static Process Stub(string exe, string arguments, int port)
+        {
+            Process stub = Mono(Path.Combine(Bin, exe), arguments, Bin);
+            Until(() => { try { new TcpClient("localhost", port).Close(); return true; } catch (SocketException) { return false; } }, 30);
+            return stub;
         }
 
         public static int FreePort()
