@@ -5,13 +5,14 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace WelreRel.SQLDBManager.Tests
 {
     /// <summary>
     ///     Starts the built agent, as its users do, from a working folder of its own.
     /// </summary>
-    static class Run
+    public static class Run
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -29,6 +30,11 @@ namespace WelreRel.SQLDBManager.Tests
                 lines.Add(change);
             }
             File.WriteAllLines(Path.Combine(working, "conf", "audits", "AuditXEventConfig.conf"), lines);
+            File.WriteAllText(Path.Combine(working, "conf", "audits", "Configuration.json"), new JavaScriptSerializer().Serialize(new
+            {
+                MSSQLServerInstallationLocation = Path.Combine(Root, "stubs", "XEvent", "bin", "Linq"),
+                MSSQLXECoreLocation = Path.Combine(Root, "stubs", "XEvent", "bin", "Core")
+            }));
             return working;
         }
 
@@ -90,6 +96,46 @@ namespace WelreRel.SQLDBManager.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+    
+        /// <summary>
+        ///     The stand-ins on free ports: two SQL Server instances from fresh seed data, the first
+        ///     holding the monitoring database, and the monitoring server.
+        /// </summary>
+        public sealed class Servers : IDisposable
+        {
+            public readonly int First = FreePort(), Second = FreePort(), AppManagerPort;
+
+            public readonly string Received;
+
+            private readonly Process[] stubs;
+
+            public Servers()
+            {
+                string seeds = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                string sqlServer = Path.Combine(Root, "stubs", "SqlServer");
+                Directory.CreateDirectory(seeds);
+                File.Copy(Path.Combine(sqlServer, "sys.sql"), Path.Combine(seeds, "sys.sql"));
+                File.WriteAllText(Path.Combine(seeds, "amdb.sql"), File.ReadAllText(Path.Combine(sqlServer, "amdb.sql"))
+                    .Replace("14331", First.ToString()).Replace("14332", Second.ToString()));
+                stubs = new[]
+                {
+                    Stub("SqlServer.exe", First + " " + seeds + "/instance1 " + seeds + "/sys.sql " + seeds + "/amdb.sql", First),
+                    Stub("SqlServer.exe", Second + " " + seeds + "/instance2 " + seeds + "/sys.sql", Second),
+                    AppManager(out AppManagerPort, out Received)
+                };
+            }
+
+            public string Working(params string[] changes)
+            {
+                return Run.Working(new[] { "hostname=localhost," + First, "portapm=" + AppManagerPort }.Concat(changes).ToArray());
+            }
+
+            public void Dispose()
+            {
+                foreach (Process stub in stubs)
+                    stub.Kill();
+            }
         }
     }
 }
