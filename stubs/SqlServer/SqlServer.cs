@@ -217,11 +217,9 @@ namespace WelreRel.SQLDBManager.Stubs
                     if (max == 0xFFFF)
                     {
                         isNull = BitConverter.ToInt64(m, at) == -1;
-                        for (at += 8; !isNull && BitConverter.ToInt32(m, at) > 0; at += BitConverter.ToInt32(m, at - 4))
-                        {
-                            bytes.Write(m, at + 4, BitConverter.ToInt32(m, at));
-                            at += 4;
-                        }
+                        at += 8;
+                        for (int chunk; !isNull && (chunk = BitConverter.ToInt32(m, at)) > 0; at += 4 + chunk)
+                            bytes.Write(m, at + 4, chunk);
                         at += isNull ? 0 : 4;
                     }
                     else
