@@ -38,10 +38,9 @@ namespace Microsoft.SqlServer.XEvent.Linq
                     while (reader.Read())
                     {
                         last = long.Parse(reader.GetString(0));
-                        var actions = json.Deserialize<Dictionary<string, object>>(reader.GetString(3)).Select(action => new XEventValue { Name = action.Key, Value = action.Value }).ToList();
+                        List<XEventValue> actions = Values(json, reader.GetString(3));
                         actions.Add(new XEventValue { Name = "collect_system_time", Value = DateTimeOffset.Parse(reader.GetString(2)) });
-                        var fields = json.Deserialize<Dictionary<string, object>>(reader.GetString(4)).Select(field => new XEventValue { Name = field.Key, Value = field.Value }).ToList();
-                        events.Add(new XEventRecord { Name = reader.GetString(1), Actions = actions, Fields = fields });
+                        events.Add(new XEventRecord { Name = reader.GetString(1), Actions = actions, Fields = Values(json, reader.GetString(4)) });
                     }
                 foreach (XEventRecord record in events)
                     yield return record;
@@ -53,6 +52,11 @@ namespace Microsoft.SqlServer.XEvent.Linq
                     yield break;
                 Thread.Sleep(1000);
             }
+        }
+
+        private static List<XEventValue> Values(JavaScriptSerializer json, string values)
+        {
+            return json.Deserialize<Dictionary<string, object>>(values).Select(value => new XEventValue { Name = value.Key, Value = value.Value }).ToList();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
