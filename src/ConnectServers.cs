@@ -42,8 +42,8 @@ namespace WelreRel.SQLDBManager
                     serverInfo.sessions.Add(readSessions["name"].ToString());
                 }
 
-                // The reader is closed before the session threads start. The connection stays
-                // open.
+                // The reader is closed before the session threads start, which open connections
+                // of their own; this one is closed when the thread ends.
                 readSessions.Close();
 
                 foreach (String session in serverInfo.sessions)
@@ -67,6 +67,11 @@ namespace WelreRel.SQLDBManager
                 // Abort raises ThreadAbortException on this thread, ending only this server's
                 // thread while the other servers keep running.
                 Thread.CurrentThread.Abort();
+            }
+            finally
+            {
+                if (con != null)
+                    con.Close();
             }
         }
     }

@@ -214,9 +214,8 @@ namespace WelreRel.SQLDBManager
 
         public static string getErrorQuery(string error)
         {
-            // The error text is appended unescaped; it must be URL-safe or it will split or
-            // corrupt the query string.
-            return "/AppManager/xml/exceptionAddAuditData?apikey=&type=MSSQL-DB-server" + "&error=" + error;
+            // The error text is escaped so reserved characters stay in the error value.
+            return "/AppManager/xml/exceptionAddAuditData?apikey=&type=MSSQL-DB-server" + "&error=" + Uri.EscapeDataString(error);
         }
 
 

@@ -154,10 +154,9 @@ namespace WelreRel.SQLDBManager
                                     {
                                         if (eventField.Value.ToString().Contains("Login failed"))
                                         {
-                                            // Hashtable.Add throws on a duplicate key, so this
-                                            // fails if the sql_text action was also collected for
-                                            // the same event.
-                                            collectedRow.Add("sql_text", eventField.Value);
+                                            // The message takes the place of a sql_text action
+                                            // collected for the same event.
+                                            collectedRow["sql_text"] = eventField.Value;
                                         }
                                         else
                                         {
@@ -193,13 +192,22 @@ namespace WelreRel.SQLDBManager
                             }
                         }
                     }
+                    // Rows still held when the stream ends are sent before the thread waits.
+                    if (collectedRows.Count > 0)
+                    {
+                        communicator.communicate(new JavaScriptSerializer().Serialize(collectedRows), serverdetail);
+                    }
                     Console.ReadLine();
                 }
                 catch (Exception)
                 {
-                    // Any failure while reading the stream aborts the thread, which raises
-                    // ThreadAbortException in the outer catch and reports it as an error.
-                    Thread.CurrentThread.Abort();
+                    // Any failure while reading the stream is rethrown to the outer catch, which
+                    // reports it as an error.
+                    throw;
+                }
+                finally
+                {
+                    queryableEventData.Dispose();
                 }
             }
             catch (Exception ex)
@@ -213,14 +221,16 @@ namespace WelreRel.SQLDBManager
             String requiredDllPath = "";
                 // Only the simple name before the first comma is used, so version and public key
                 // token of the request are ignored.
-                String requiredDllName = args.Name.Substring(0, args.Name.IndexOf(","));
+                String requiredDllName = args.Name.Split(',')[0];
                 Assembly requestingAssembly = args.RequestingAssembly;
+                if (requestingAssembly == null)
+                    return null;
                 AssemblyName[] rai = requestingAssembly.GetReferencedAssemblies();
                 foreach (var assemblyname in rai)
                 {
                     // The name is matched against the requesting assembly's references; if no
-                    // reference matches, requiredDllPath stays empty and LoadFile throws.
-                    if (assemblyname.FullName.Substring(0, assemblyname.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
+                    // reference matches, requiredDllPath stays empty and the request is left to others.
+                    if (assemblyname.FullName.Substring(0, assemblyname.FullName.IndexOf(",")) == args.Name.Split(',')[0])
                     {
                         requiredDllPath = corepath + "\\" + requiredDllName + ".dll";
                         break;
@@ -228,6 +238,8 @@ namespace WelreRel.SQLDBManager
                 }
                 // Every dependency is loaded from corepath, so corepath must already be set by
                 // loadSession before the first resolve.
+                if (requiredDllPath == "")
+                    return null;
                 Assembly assembly = Assembly.LoadFile(requiredDllPath);
                 return assembly;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -92,12 +93,20 @@ namespace WelreRel.SQLDBManager.Tests
         }
 
         [Fact]
+        public void TheResolverLeavesAssembliesItDoesNotKnowToOthers()
+        {
+            MethodInfo resolve = typeof(Loader).GetMethod("CurrentDomain_AssemblyResolve", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Null(resolve.Invoke(new Loader(), new object[] { null, new ResolveEventArgs("Unrelated", null) }));
+            Assert.Null(resolve.Invoke(new Loader(), new object[] { null, new ResolveEventArgs("Unrelated, Version=1.0.0.0", typeof(Loader).Assembly) }));
+        }
+
+        [Fact]
         public void ListedEventsOfARunningSessionArePostedWhenAnEventComesAfter30Seconds()
         {
             string insert = "insert into sys.xe_events (session_name, name, actions, fields) values ('AuditBatches', @p0, @p1, @p2)";
             Execute(insert, "sql_batch_completed", "{\"username\":\"sa\",\"database_name\":\"amdb\",\"sql_text\":\"select 1\",\"cpu_time\":\"7\"}", "{}");
             Execute(insert, "sql_statement_starting", "{\"username\":\"unlisted\"}", "{}");
-            Execute(insert, "error_reported", "{\"username\":\"bob\"}", "{\"message\":\"Login failed for user \u0027bob\u0027.\"}");
+            Execute(insert, "error_reported", "{\"username\":\"bob\",\"sql_text\":\"\"}", "{\"message\":\"Login failed for user \u0027bob\u0027.\"}");
             Execute(insert, "error_reported", "{\"username\":\"carol\"}", "{\"message\":\"Deadlock\"}");
             string working = servers.Working();
             using (var agent = Run.Agent(working))
@@ -108,6 +117,17 @@ namespace WelreRel.SQLDBManager.Tests
                     Thread.Sleep(31000);
                     Execute(insert, "rpc_completed", "{\"client_app_name\":\"app\"}", "{}");
                     Assert.True(Run.Until(() => File.ReadAllLines(servers.Received).Any(line => line.Contains("rpc_completed")), 30));
+
+                    // A read that fails (the events table is gone) is reported with its own message.
+                    Execute("alter table sys.xe_events rename to xe_events_gone");
+                    try
+                    {
+                        Assert.True(Run.Until(() => File.ReadAllLines(servers.Received).Any(line => line.StartsWith("{\"error\":") && line.Contains("no such table")), 30));
+                    }
+                    finally
+                    {
+                        Execute("alter table sys.xe_events_gone rename to xe_events");
+                    }
                 }
                 finally
                 {

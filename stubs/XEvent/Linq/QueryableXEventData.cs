@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 
 namespace Microsoft.SqlServer.XEvent.Linq
 {
-    public class QueryableXEventData : IEnumerable<XEventRecord>
+    public class QueryableXEventData : IEnumerable<XEventRecord>, IDisposable
     {
         private readonly SqlConnection connection;
 
@@ -57,6 +57,11 @@ namespace Microsoft.SqlServer.XEvent.Linq
         private static List<XEventValue> Values(JavaScriptSerializer json, string values)
         {
             return json.Deserialize<Dictionary<string, object>>(values).Select(value => new XEventValue { Name = value.Key, Value = value.Value }).ToList();
+        }
+
+        public void Dispose()
+        {
+            connection.Close();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
