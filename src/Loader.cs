@@ -230,7 +230,7 @@ namespace WelreRel.SQLDBManager
                 {
                     // The name is matched against the requesting assembly's references; if no
                     // reference matches, requiredDllPath stays empty and the request is left to others.
-                    if (assemblyname.FullName.Substring(0, assemblyname.FullName.IndexOf(",")) == args.Name.Split(',')[0])
+                    if (assemblyname.FullName.Substring(0, assemblyname.FullName.IndexOf(",")) == requiredDllName)
                     {
                         requiredDllPath = corepath + "\\" + requiredDllName + ".dll";
                         break;
