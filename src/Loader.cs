@@ -20,8 +20,7 @@ namespace WelreRel.SQLDBManager
         {
             try
             {
-            Array Arraryargs = new object[2];
-            Arraryargs = (Array)args;
+            Array Arraryargs = (Array)args;
             String sessionname = (String)Arraryargs.GetValue(0);
             ServerDetails serverdetail = (ServerDetails)Arraryargs.GetValue(1);
             int totalcollectedRows = 0;
@@ -88,29 +87,29 @@ namespace WelreRel.SQLDBManager
                 // The XEvent Linq assembly is loaded from an absolute path at run time instead of
                 // being referenced, so the install location can vary per machine and fall back to
                 // Configuration.json.
-                Assembly devxedast = Assembly.LoadFile(mssqlxeeventLinq);
+                Assembly xeventLinqAssembly = Assembly.LoadFile(mssqlxeeventLinq);
                 // The resolver must be registered before any type from the loaded assembly is
                 // used, because its dependencies such as XE.Core are not in the probing path and
                 // are found only through corepath.
                 AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
-                var type = devxedast.GetType("Microsoft.SqlServer.XEvent.Linq.QueryableXEventData");
+                var type = xeventLinqAssembly.GetType("Microsoft.SqlServer.XEvent.Linq.QueryableXEventData");
                 var constructors = type.GetConstructors();
-                ConstructorInfo constructor2 = null;
+                ConstructorInfo fourParameterConstructor = null;
                 // The constructor is chosen by parameter count alone; the first public one with
-                // four parameters is taken, and if none exists constructor2 stays null and Invoke
-                // throws into the outer catch.
+                // four parameters is taken, and if none exists fourParameterConstructor stays null
+                // and Invoke throws into the outer catch.
                 foreach (ConstructorInfo constructor in constructors)
                 {
                     if (constructor.GetParameters().Count() == 4)
                     {
-                        constructor2 = constructor;
+                        fourParameterConstructor = constructor;
                         break;
                     }
                 }
                 // Arguments are passed positionally to that constructor: connection string,
                 // session name, then two zeros.
-                var args1 = new object[] { serverdetail.connStr, sessionname, 0, 0 };
-                dynamic queryableEventData = constructor2.Invoke(args1);
+                var constructorArgs = new object[] { serverdetail.connStr, sessionname, 0, 0 };
+                dynamic queryableEventData = fourParameterConstructor.Invoke(constructorArgs);
                 AgentLogger.Instance.Log.DebugFormat("Starting Data Collection for {0} on server {1}", sessionname, serverdetail.serverName);
                 List<Hashtable> collectedRows = new List<Hashtable>();
                 DateTime lastcollectedAt = DateTime.Now;
@@ -179,7 +178,7 @@ namespace WelreRel.SQLDBManager
                                 // A serialized empty list is "[]", two characters, so this skips
                                 // sending when nothing was collected; the timer is then not reset
                                 // and the next matching event checks again.
-                                if (agentData.ToString().Length > 2)
+                                if (agentData.Length > 2)
                                 {
                                     lastcollectedAt = DateTime.Now;
                                     totalcollectedRows = 0;
@@ -198,12 +197,6 @@ namespace WelreRel.SQLDBManager
                         communicator.communicate(new JavaScriptSerializer().Serialize(collectedRows), serverdetail);
                     }
                     Console.ReadLine();
-                }
-                catch (Exception)
-                {
-                    // Any failure while reading the stream is rethrown to the outer catch, which
-                    // reports it as an error.
-                    throw;
                 }
                 finally
                 {
@@ -225,8 +218,8 @@ namespace WelreRel.SQLDBManager
                 Assembly requestingAssembly = args.RequestingAssembly;
                 if (requestingAssembly == null)
                     return null;
-                AssemblyName[] rai = requestingAssembly.GetReferencedAssemblies();
-                foreach (var assemblyname in rai)
+                AssemblyName[] referencedAssemblies = requestingAssembly.GetReferencedAssemblies();
+                foreach (var assemblyname in referencedAssemblies)
                 {
                     // The name is matched against the requesting assembly's references; if no
                     // reference matches, requiredDllPath stays empty and the request is left to others.
