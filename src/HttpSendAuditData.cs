@@ -28,15 +28,14 @@ namespace WelreRel.SQLDBManager
 		/// </summary>
 		public static int SendData(Object data, string query)
         {
-            DateTime begin, end;
             var envpath = System.Environment.CurrentDirectory;
             // The path is relative to the current working directory, so the agent must be started
             // from its install folder or the file will not be found.
             envpath += "\\conf\\audits\\AuditXEventConfig.conf";
-            var ifr = PropertyFileReader.ReadFromFile(envpath);
+            var propertyReader = PropertyFileReader.ReadFromFile(envpath);
             // An empty query yields a bare host:port URL; query must begin with "/" to form a
             // valid path.
-            string uri= urlBuilder("http", ifr.GetStringProperty("hostnameapm"), ifr.GetIntProperty("portapm"), query);
+            string uri= urlBuilder("http", propertyReader.GetStringProperty("hostnameapm"), propertyReader.GetIntProperty("portapm"), query);
             WebResponse response = null;
             Stream stream = null;
             
@@ -55,9 +54,7 @@ namespace WelreRel.SQLDBManager
                 // The request body must be closed before GetResponse, otherwise the request is not
                 // completed.
                 stream.Close();
-                begin = DateTime.Now;
                 response = request.GetResponse();
-                end = DateTime.Now;
 
                 if ((response as HttpWebResponse).StatusCode == HttpStatusCode.OK)
                 {
@@ -125,11 +122,10 @@ namespace WelreRel.SQLDBManager
         /// </summary>
         public static int SendErrorData(string query)
         {
-            DateTime begin, end;
             var envpath = System.Environment.CurrentDirectory;
             envpath += "\\conf\\audits\\AuditXEventConfig.conf";
-            var ifr = PropertyFileReader.ReadFromFile(envpath);
-            string uri= urlBuilder("http", ifr.GetStringProperty("hostnameapm"), ifr.GetIntProperty("portapm"), query);
+            var propertyReader = PropertyFileReader.ReadFromFile(envpath);
+            string uri= urlBuilder("http", propertyReader.GetStringProperty("hostnameapm"), propertyReader.GetIntProperty("portapm"), query);
             WebResponse response = null;
             Stream stream = null;
             
@@ -138,9 +134,7 @@ namespace WelreRel.SQLDBManager
                 Console.WriteLine(uri);
                 HttpWebRequest request = WebRequest.Create(uri) as HttpWebRequest;
                 request.Method = METHOD;
-                begin = DateTime.Now;
                 response = request.GetResponse();
-                end = DateTime.Now;
 
                 if ((response as HttpWebResponse).StatusCode == HttpStatusCode.OK)
                 {
