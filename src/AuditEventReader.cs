@@ -89,14 +89,14 @@ namespace WelreRel.SQLDBManager
                     readMSSQLServer.Close();
                     con.Close();
 
-                    foreach (ServerDetails req in serverDetailsList)
+                    foreach (ServerDetails serverDetails in serverDetailsList)
                     {
-                        ConnectServers results = new ConnectServers();
-                        Thread thrApp = new Thread(new ParameterizedThreadStart(results.connectXEvent));
+                        ConnectServers serverConnector = new ConnectServers();
+                        Thread serverThread = new Thread(new ParameterizedThreadStart(serverConnector.connectXEvent));
                         // The thread name is the server name, which appears in thread-aware log
                         // output.
-                        thrApp.Name = req.serverName;
-                        thrApp.Start(req);
+                        serverThread.Name = serverDetails.serverName;
+                        serverThread.Start(serverDetails);
                     }
 
                }
@@ -106,8 +106,8 @@ namespace WelreRel.SQLDBManager
                 AgentLogger.Instance.Log.DebugFormat("Error in establishing Connection to retrieve all Servers..");
                 // Only errors from this setup path arrive here; failures inside server threads are
                 // handled on those threads.
-                AuditDataCommunicator obj = new AuditDataCommunicator();;
-                obj.communicateError(e.Message + " " + (e.InnerException != null ? e.InnerException.Message : ""));
+                AuditDataCommunicator errorCommunicator = new AuditDataCommunicator();
+                errorCommunicator.communicateError(e.Message + " " + (e.InnerException != null ? e.InnerException.Message : ""));
             }
         }
     }

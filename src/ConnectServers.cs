@@ -49,7 +49,7 @@ namespace WelreRel.SQLDBManager
                 foreach (String session in serverInfo.sessions)
                 {
                     Loader readEvents = new Loader();
-                    Thread spawnSessions = new Thread(new ParameterizedThreadStart(readEvents.loadSession));
+                    Thread sessionThread = new Thread(new ParameterizedThreadStart(readEvents.loadSession));
                     // Loader.loadSession receives the session name first and the server details
                     // second, packed into one object array.
                     Object paramsPassed = new object[]
@@ -57,8 +57,8 @@ namespace WelreRel.SQLDBManager
                         session,
                         serverInfo
                     };
-                    spawnSessions.Name = session + "#" + serverInfo.serverName;
-                    spawnSessions.Start(paramsPassed);
+                    sessionThread.Name = session + "#" + serverInfo.serverName;
+                    sessionThread.Start(paramsPassed);
                 }
             }
             catch (Exception e)
